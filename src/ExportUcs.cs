@@ -5,7 +5,6 @@ using System.Collections;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using System.Linq;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;

@@ -1,13 +1,10 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Windows;
-using Autodesk.AutoCAD.Colors;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LayerFilterImportExport
@@ -30,6 +27,16 @@ namespace LayerFilterImportExport
                 // inactive.
                 return result.AsArray()[0].TypeCode == (int)LispDataType.T_atom;
             }
+        }
+
+        // Get the saved UCS records, in table order, opened for read in the caller's transaction.
+        public static UcsTableRecord[] GetUCSs(this Database db)
+        {
+            Transaction tr = db.TransactionManager.TopTransaction;
+            UcsTable ucsTable = (UcsTable)tr.GetObject(db.UcsTableId, OpenMode.ForRead);
+            return ucsTable.Cast<ObjectId>()
+                .Select(id => (UcsTableRecord)tr.GetObject(id, OpenMode.ForRead))
+                .ToArray();
         }
     }
 }
