@@ -162,7 +162,9 @@ namespace LayerFilterImportExport
             LayerFilterTree lft = db.LayerFilters;
             LayerFilterCollection lfc = lft.Root.NestedFilters;
 
-            // The dictionary is rebuilt on each run, and every listed filter starts checked.
+            // The tree and the dictionary are rebuilt on each run, and every listed filter starts
+            // checked.
+            trvFilters.Nodes.Clear();
             _layerFilters = new Dictionary<string, string>();
             foreach (LayerFilter lf in lfc)
             {
