@@ -53,36 +53,40 @@ namespace LayerFilterImportExport
                 }
                 else
                 {
-                    ExportUcs form = new ExportUcs(UCSs);               
-                    if (Application.ShowModalDialog(form) == DialogResult.OK)
+                    using (ExportUcs form = new ExportUcs(UCSs))
                     {
-                        IEnumerable<ObjectId> ucsIds = form.lstUcs.SelectedItems.Cast<UcsTableRecord>().Select(ucs => ucs.ObjectId);
-                        var ids = new ObjectIdCollection(ucsIds.ToArray());
+                        if (Application.ShowModalDialog(form) == DialogResult.OK)
+                        {
+                            IEnumerable<ObjectId> ucsIds = form.lstUcs.SelectedItems.Cast<UcsTableRecord>().Select(ucs => ucs.ObjectId);
+                            var ids = new ObjectIdCollection(ucsIds.ToArray());
 
-                        // If nothing is selected, the command ends without opening the batch
-                        // dialog.
-                        if (ids.Count == 0)
-                        {
-                            return;
-                        } 
-                        else 
-                        {
-                            BatchForm form1 = new BatchForm(
-                                (db) =>
-                                    {
-                                      IdMapping mapping = new IdMapping();
-                                      // The lambda captures sourceDb and ids, so every call clones
-                                      // the same selection into that database's UCS table. Replace
-                                      // overwrites a target UCS with the same name, and false
-                                      // means id translation is not deferred.
-                                      sourceDb.WblockCloneObjects(
-                                      ids, 
-                                      db.UcsTableId, 
-                                      mapping, 
-                                      DuplicateRecordCloning.Replace, false);
-                                    });
-                            form1.Text = "Export SCU";
-                            Application.ShowModalDialog(form1);
+                            // If nothing is selected, the command ends without opening the batch
+                            // dialog.
+                            if (ids.Count == 0)
+                            {
+                                return;
+                            } 
+                            else 
+                            {
+                                using (BatchForm form1 = new BatchForm(
+                                    (db) =>
+                                        {
+                                          IdMapping mapping = new IdMapping();
+                                          // The lambda captures sourceDb and ids, so every call clones
+                                          // the same selection into that database's UCS table. Replace
+                                          // overwrites a target UCS with the same name, and false
+                                          // means id translation is not deferred.
+                                          sourceDb.WblockCloneObjects(
+                                          ids, 
+                                          db.UcsTableId, 
+                                          mapping, 
+                                          DuplicateRecordCloning.Replace, false);
+                                        }))
+                                {
+                                    form1.Text = "Export SCU";
+                                    Application.ShowModalDialog(form1);
+                                }
+                            }
                         }
                     }
                 }
