@@ -68,7 +68,7 @@ namespace LayerFilterImportExport
                             } 
                             else 
                             {
-                                using (BatchForm form1 = new BatchForm(
+                                using (BatchForm batchForm = new BatchForm(
                                     (db) =>
                                         {
                                           IdMapping mapping = new IdMapping();
@@ -83,8 +83,8 @@ namespace LayerFilterImportExport
                                           DuplicateRecordCloning.Replace, false);
                                         }))
                                 {
-                                    form1.Text = "Export SCU";
-                                    Application.ShowModalDialog(form1);
+                                    batchForm.Text = "Export SCU";
+                                    Application.ShowModalDialog(batchForm);
                                 }
                             }
                         }
