@@ -86,7 +86,7 @@ namespace LayerFilterImportExport
                 // The extension is upper-cased with the dot removed, e.g. "plan.Fltr" gives
                 // "FLTR". This value is stored on import and matched by the constructor's switch.
                 // Any other extension is opened as a drawing database.
-                _extension = (Path.GetExtension(fName)).TrimStart('.').ToUpper();
+                _extension = Path.GetExtension(fName).TrimStart('.').ToUpper();
                 // Both readers fill trvFilters while reading. GetFilters returns null when the
                 // file cannot be opened.
                 _layerFilters = _extension == "FLTR" ? ReadXmlFile(fName) : GetFilters(fName);
